@@ -198,8 +198,9 @@ internal sealed class HashCache
     {
         _entries = entries;
         // Captured once at construction, so a later SetInstallRoot does not re-scope this cache;
-        // load it after the install root is resolved.
-        _root = AppEnv.InstallRoot.ToLowerInvariant();
+        // load it after the install root is resolved. Kept in its own case: the dictionary already
+        // ignores case, and the gone-root test below needs the real path on case-sensitive disks.
+        _root = AppEnv.InstallRoot;
 
         // Keys must be "<root>|<rel>". The pre-root build saved raw rel keys; those can never hit
         // again, and leaving them makes Save() rewrite the dead file on every run.

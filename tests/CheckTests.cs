@@ -87,6 +87,21 @@ public sealed class CheckTests : IDisposable
     }
 
     [Fact]
+    public void HashCacheHoldsForAnInstallPathWithCapitals()
+    {
+        // The default install lies under .../ARENA/game.
+        _l.Publish(("a.txt", "alpha"));
+        Assert.Equal(0, _l.Check().Code);
+
+        // Same size and mtime, other bytes: only a cache hit keeps the run from fetching it again.
+        string file = Path.Combine(_l.Data, "game", "a.txt");
+        var mtime = File.GetLastWriteTimeUtc(file);
+        File.WriteAllText(file, "omega");
+        File.SetLastWriteTimeUtc(file, mtime);
+        Assert.Equal(0, _l.Check().Json.GetProperty("downloaded").GetInt32());
+    }
+
+    [Fact]
     public void ServedFileWithWrongHashIsRejected()
     {
         string game = Path.Combine(_l.Root, "game");
