@@ -1,12 +1,7 @@
-using System.Drawing;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Json;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace ArenaLauncher;
 
