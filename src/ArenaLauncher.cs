@@ -310,7 +310,7 @@ internal static class HeadlessCheck
 {
     public static async Task<int> RunAsync(string[] args)
     {
-        // Defaults describe a failed run; each is overwritten only as the matching step succeeds.
+        // ok stays true until a step fails; every other value is set only as its step succeeds.
         bool ok = true; string? error = null; bool patched = false;
         int files = 0, downloaded = 0; long bytes = 0;
         bool serverOnline = false; int serverProtocol = 0, manifestProtocol = 0;
